@@ -2,7 +2,6 @@
 // browser test runs through the stand-ins (bash stubs/run), which export WHATSAPP_OUTBOX.
 using System;
 using System.IO;
-using System.Linq;
 using OpenQA.Selenium;
 using OpenQA.Selenium.Chrome;
 using OpenQA.Selenium.Support.UI;

@@ -250,10 +250,12 @@ namespace TallyWhatsappsender
                         "canvas[aria-label='Scan me!']")).Count > 0;
 
                 // Not being logged in ends the whole call, so the numbers after this one are not
-                // tried; the window is maximized so the QR code can be scanned.
+                // tried; the window is maximized so the QR code can be scanned, and the driver
+                // session ends while Chrome stays open.
                 if (notLoggedIn)
                 {
                     try { driver.Manage().Window.Maximize(); } catch { }
+                    driver.Quit();
                     return Done(log, "Error: WhatsApp not logged in!\nChrome is open. Please go to web.whatsapp.com and scan QR once.");
                 }
                 log.AppendLine("Logged in OK.");

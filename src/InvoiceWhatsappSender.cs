@@ -177,9 +177,9 @@ namespace TallyWhatsappsender
                     Thread.Sleep(500);
                     // chrome_binary is used only if that file exists; otherwise the default
                     // install path is tried.
-                    string licit = System.IO.File.Exists(chrome_binary) ? chrome_binary :
+                    string chromePath = System.IO.File.Exists(chrome_binary) ? chrome_binary :
                         @"C:\Program Files\Google\Chrome\Application\chrome.exe";
-                    Process.Start(licit,
+                    Process.Start(chromePath,
                         "--remote-debugging-port=9222 --user-data-dir=\"" + CHROME_PROFILE + "\" --no-first-run --no-default-browser-check");
                     // A fixed 2 s gives the new browser time to open port 9222; if it is not
                     // ready, the second attach fails and the call returns the error below.

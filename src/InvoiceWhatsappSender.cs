@@ -526,7 +526,7 @@ namespace TallyWhatsappsender
                 Thread.Sleep(100);
                 log.AppendLine("Enter key sent for send.");
 
-                bool stillVisible = true;
+                bool sendGone = true;
                 // Check if any send buttons remain
                 OpenQA.Selenium.By[] checkS = { 
                     OpenQA.Selenium.By.CssSelector("span[data-icon='send']"), 
@@ -534,10 +534,10 @@ namespace TallyWhatsappsender
                 };
                 foreach (var s in checkS)
                     try {
-                        if (driver.FindElement(s).Displayed) { stillVisible = false; break; }
+                        if (driver.FindElement(s).Displayed) { sendGone = false; break; }
                     } catch {}
                 
-                if (stillVisible) {
+                if (sendGone) {
                     log.AppendLine("Sent via Enter!");
                     return true;
                 }

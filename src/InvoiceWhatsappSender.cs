@@ -609,8 +609,8 @@ namespace TallyWhatsappsender
             // LAST RESORT: Ctrl+Enter as WhatsApp send shortcut (in some versions)
             try
             {
-                // Returns true once the key sequence is performed without error; 516 is reached
-                // only if Perform throws.
+                // Returns true once the key sequence is performed without error; the final return
+                // false is reached only if Perform throws.
                 new Actions(driver)
                     .KeyDown(OpenQA.Selenium.Keys.Control)
                     .SendKeys(OpenQA.Selenium.Keys.Return)

@@ -338,7 +338,7 @@ namespace TallyWhatsappsender
                 _lastSentTime = DateTime.Now;
                 // One success gives "(1 contact)", two give "(2 contacts)"; zero points the user
                 // to the log file.
-                string finalMsg = successCount > 0 ? "Invoice sent to WhatsApp! (" + successCount + " contact" + (successCount>1?"s":"") + ")" : "Warning: WhatsApp send failed!\nSee log: C:\\Users\\Public\\TallyWhatsappLog.txt";
+                string finalMsg = successCount > 0 ? "Invoice sent to WhatsApp! (" + successCount + " contact" + (successCount>1?"s":"") + ")" : "Warning: WhatsApp send failed!\nSee log: " + LOG_FILE;
                 return Done(log, finalMsg);
             }
             catch (Exception ex)

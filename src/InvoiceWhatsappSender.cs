@@ -211,10 +211,9 @@ namespace TallyWhatsappsender
                 {
                     // Spaces, dashes and plus signs are removed, so "+91 98765-43210" becomes
                     // "919876543210".
-                    string cleanContact = rawContact.Trim().Replace(" ", "").Replace("-", "").Replace("+", "");
-                    if (string.IsNullOrEmpty(cleanContact)) continue;
+                    string phone = rawContact.Trim().Replace(" ", "").Replace("-", "").Replace("+", "");
+                    if (string.IsNullOrEmpty(phone)) continue;
 
-                    string phone = cleanContact;
                     // Ten digits get the 91 prefix ("9876543210" becomes "919876543210"), and
                     // eleven digits with a leading 0 drop the 0 first ("09876543210" gives the
                     // same result); any other length is used as written.
